@@ -96,6 +96,10 @@ public static partial class ProcessAudio
     {
         [PreserveSig] int ActivateCompleted(IOperation operation);
     }
+    [ComVisible(true), Guid("94EA2B94-E9CC-49E0-C0FF-EE64CA8F5B90"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IAgile
+    {
+    }
     [ComImport, Guid("72A22D78-CDE4-431D-B8CC-843A71199B6D"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IOperation
     {
