@@ -146,8 +146,9 @@ public static partial class ProcessAudio
         using (var p = Process.GetProcessById(pid))
         {
             // Checks that the pid still belongs to the process that was listed, since a pid can be
-            // reused after its process exits.
-            if (p.StartTime.ToUniversalTime().Ticks.ToString() != started) throw new InvalidOperationException("Target changed");
+            // reused after its process exits. The tick counts are compared within one second, because
+            // a runtime may estimate the start time anew in each process, a few milliseconds apart.
+            if (Math.Abs(p.StartTime.ToUniversalTime().Ticks - long.Parse(started)) >= TimeSpan.TicksPerSecond) throw new InvalidOperationException("Target changed");
             var action = new Activation { Type = 1, Pid = (uint)pid, Mode = 0 };
             // The native block must stay allocated until the finally block, because activation
             // reads it through args.Data.

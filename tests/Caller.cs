@@ -14,12 +14,16 @@ using Xunit;
 /// </summary>
 static class Caller
 {
+    /// <summary>The LOOPBACK_AUDIO folder, where a target's audio is its pid's .pcm file.</summary>
+    public static readonly string Audio = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ProcessAudio.Tests")).FullName;
+
     public static Process Start(params string[] args)
     {
         var start = new ProcessStartInfo("mono", "\"" + typeof(ProcessAudio).Assembly.Location + "\" " + string.Join(" ", args))
         {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
         };
+        start.EnvironmentVariables["LOOPBACK_AUDIO"] = Audio;
         return Process.Start(start);
     }
 
