@@ -33,18 +33,18 @@ typedef struct Object {
     void (*destroy)(struct Object *self);
 } Object;
 
+static uint32_t add_ref(Object *self) { return __atomic_add_fetch(&self->refs, 1, __ATOMIC_SEQ_CST); }
+
 static HRESULT query_interface(Object *self, const GUID *iid, void **out)
 {
     if (memcmp(iid, &IID_IUnknown, sizeof(GUID)) && memcmp(iid, self->iid, sizeof(GUID))) {
         *out = NULL;
         return E_NOINTERFACE;
     }
-    __atomic_add_fetch(&self->refs, 1, __ATOMIC_SEQ_CST);
+    add_ref(self);
     *out = self;
     return S_OK;
 }
-
-static uint32_t add_ref(Object *self) { return __atomic_add_fetch(&self->refs, 1, __ATOMIC_SEQ_CST); }
 
 static uint32_t release(Object *self)
 {
