@@ -41,8 +41,9 @@ static class Caller
             list.StandardOutput.BaseStream.CopyTo(output);
             list.WaitForExit();
             Assert.Equal(0, list.ExitCode);
-            Assert.Equal((byte)'[', output.ToArray()[0]);
-            var entries = new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(output.ToArray()));
+            byte[] bytes = output.ToArray();
+            Assert.Equal((byte)'[', bytes[0]);
+            var entries = new JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(bytes));
             return ((object[])entries).Cast<Dictionary<string, object>>().ToArray();
         }
     }
