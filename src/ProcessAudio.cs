@@ -124,13 +124,13 @@ public static partial class ProcessAudio
     static void Report(object value) { Console.Error.WriteLine(new JavaScriptSerializer().Serialize(value)); Console.Error.Flush(); }
     static object[] List()
     {
-        var ids = new Dictionary<uint, string>();
+        var titles = new Dictionary<uint, string>();
         EnumWindows(delegate(IntPtr window, IntPtr param)
         {
             if (IsWindowVisible(window))
             {
                 var text = new StringBuilder(512); GetWindowText(window, text, text.Capacity);
-                if (text.Length > 0) { uint pid; GetWindowThreadProcessId(window, out pid); if (!ids.ContainsKey(pid)) ids[pid] = text.ToString(); }
+                if (text.Length > 0) { uint pid; GetWindowThreadProcessId(window, out pid); if (!titles.ContainsKey(pid)) titles[pid] = text.ToString(); }
             }
             return true;
         }, IntPtr.Zero);
@@ -138,7 +138,7 @@ public static partial class ProcessAudio
         // A process that exits between enumeration and lookup is skipped. The start time is sent
         // as a string because tick counts are larger than 2^53, and a JSON number reader would
         // round them.
-        foreach (uint id in ids.Keys) try { using (var p = Process.GetProcessById((int)id)) items.Add(new { pid = p.Id, name = p.ProcessName, title = ids[id], started = p.StartTime.ToUniversalTime().Ticks.ToString() }); } catch { }
+        foreach (uint id in titles.Keys) try { using (var p = Process.GetProcessById((int)id)) items.Add(new { pid = p.Id, name = p.ProcessName, title = titles[id], started = p.StartTime.ToUniversalTime().Ticks.ToString() }); } catch { }
         return items.ToArray();
     }
     static void Capture(int pid, string started)
@@ -149,16 +149,16 @@ public static partial class ProcessAudio
             // reused after its process exits. The tick counts are compared within one second, because
             // a runtime may estimate the start time anew in each process, a few milliseconds apart.
             if (Math.Abs(p.StartTime.ToUniversalTime().Ticks - long.Parse(started)) >= TimeSpan.TicksPerSecond) throw new InvalidOperationException("Target changed");
-            var action = new Activation { Type = 1, Pid = (uint)pid, Mode = 0 };
+            var activation = new Activation { Type = 1, Pid = (uint)pid, Mode = 0 };
             // The native block must stay allocated until the finally block, because activation
             // reads it through args.Data.
-            IntPtr parameters = Marshal.AllocHGlobal(Marshal.SizeOf(action));
+            IntPtr parameters = Marshal.AllocHGlobal(Marshal.SizeOf(activation));
             object client = null; object capture = null; IOperation operation = null;
             var completion = new Completion(); var ready = new AutoResetEvent(false);
             try
             {
-                Marshal.StructureToPtr(action, parameters, false);
-                var args = new Variant { Type = 65, Size = (uint)Marshal.SizeOf(action), Data = parameters };
+                Marshal.StructureToPtr(activation, parameters, false);
+                var args = new Variant { Type = 65, Size = (uint)Marshal.SizeOf(activation), Data = parameters };
                 Guid iid = typeof(IClient).GUID;
                 Check(ActivateAudioInterfaceAsync("VAD\\Process_Loopback", ref iid, ref args, completion, out operation));
                 // The 10-second limit keeps a lost callback from hanging the tool.
@@ -186,16 +186,16 @@ public static partial class ProcessAudio
                         uint count; Check(((ICapture)capture).GetNextPacketSize(out count));
                         while (count > 0 && !stop)
                         {
-                            IntPtr data; uint frames, cited; ulong position, timestamp;
-                            Check(((ICapture)capture).GetBuffer(out data, out frames, out cited, out position, out timestamp));
+                            IntPtr data; uint frames, flags; ulong position, timestamp;
+                            Check(((ICapture)capture).GetBuffer(out data, out frames, out flags, out position, out timestamp));
                             try
                             {
                                 // Each frame is 2 bytes, so 480 frames become 960 bytes. The
                                 // checked cast throws instead of wrapping.
                                 byte[] bytes = new byte[checked((int)frames * 2)];
-                                // When bit 2 of the flags is set, the array stays zeroed, so
+                                // When the silent flag (2) is set, the array stays zeroed, so
                                 // silence is still written and the stream keeps its timing.
-                                if ((cited & 2u) == 0) Marshal.Copy(data, bytes, 0, bytes.Length);
+                                if ((flags & 2u) == 0) Marshal.Copy(data, bytes, 0, bytes.Length);
                                 // Flushing each packet keeps the reader close to real time.
                                 stream.Write(bytes, 0, bytes.Length); stream.Flush();
                             }
