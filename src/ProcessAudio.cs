@@ -153,7 +153,7 @@ public static partial class ProcessAudio
             // The native block must stay allocated until the finally block, because activation
             // reads it through args.Data.
             IntPtr parameters = Marshal.AllocHGlobal(Marshal.SizeOf(activation));
-            object client = null; object capture = null; IOperation operation = null;
+            IClient client = null; object capture = null; IOperation operation = null;
             var completion = new Completion(); var ready = new AutoResetEvent(false);
             try
             {
@@ -163,12 +163,12 @@ public static partial class ProcessAudio
                 Check(ActivateAudioInterfaceAsync("VAD\\Process_Loopback", ref iid, ref args, completion, out operation));
                 // The 10-second limit keeps a lost callback from hanging the tool.
                 if (!completion.Done.WaitOne(10000)) throw new TimeoutException();
-                Check(completion.Result); client = completion.Instance;
+                Check(completion.Result); client = (IClient)completion.Instance;
                 var format = new Wave { Tag = 1, Channels = 1, Rate = 24000, Bytes = 48000, Align = 2, Bits = 16, Extra = 0 };
-                Check(((IClient)client).Initialize(0, 0x80060000u, 0, 0, ref format, IntPtr.Zero));
-                Guid captureIid = typeof(ICapture).GUID; Check(((IClient)client).GetService(ref captureIid, out capture));
-                Check(((IClient)client).SetEventHandle(ready.SafeWaitHandle.DangerousGetHandle()));
-                Check(((IClient)client).Start());
+                Check(client.Initialize(0, 0x80060000u, 0, 0, ref format, IntPtr.Zero));
+                Guid captureIid = typeof(ICapture).GUID; Check(client.GetService(ref captureIid, out capture));
+                Check(client.SetEventHandle(ready.SafeWaitHandle.DangerousGetHandle()));
+                Check(client.Start());
                 Report(new { state = "ready", pid, rate = 24000 });
                 new Thread(delegate()
                 {
@@ -208,7 +208,7 @@ public static partial class ProcessAudio
             finally
             {
                 // The client is stopped before its objects are released.
-                if (client != null) ((IClient)client).Stop();
+                if (client != null) client.Stop();
                 if (capture != null) Marshal.ReleaseComObject(capture);
                 if (client != null) Marshal.ReleaseComObject(client);
                 if (operation != null) Marshal.ReleaseComObject(operation);
