@@ -169,7 +169,7 @@ public static partial class ProcessAudio
                 Guid captureIid = typeof(ICapture).GUID; Check(client.GetService(ref captureIid, out capture));
                 Check(client.SetEventHandle(ready.SafeWaitHandle.DangerousGetHandle()));
                 Check(client.Start());
-                Report(new { state = "ready", pid, rate = 24000 });
+                Report(new { state = "ready", pid, rate = format.Rate });
                 new Thread(delegate()
                 {
                     try { Console.ReadLine(); } catch { }
@@ -192,7 +192,7 @@ public static partial class ProcessAudio
                             {
                                 // Each frame is 2 bytes, so 480 frames become 960 bytes. The
                                 // checked cast throws instead of wrapping.
-                                byte[] bytes = new byte[checked((int)frames * 2)];
+                                byte[] bytes = new byte[checked((int)frames * format.Align)];
                                 // When the silent flag (2) is set, the array stays zeroed, so
                                 // silence is still written and the stream keeps its timing.
                                 if ((flags & 2u) == 0) Marshal.Copy(data, bytes, 0, bytes.Length);
